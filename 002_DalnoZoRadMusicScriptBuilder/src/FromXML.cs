@@ -130,9 +130,9 @@ namespace DalnoZo.RadMusicScriptBuilder
 				switch (InStr)
 				{
 					case "Resume": return RMS.RegionResumeType.Resume;
-					// The XML word "Restart" maps to RegionResumeType.Start. Anything other than
+					// The XML word "Restart" maps to RegionResumeType.Restart. Anything other than
 					// the two exact words throws.
-					case "Restart": return RMS.RegionResumeType.Start;
+					case "Restart": return RMS.RegionResumeType.Restart;
 					default: ThrowXMLException(Attribute, "Invalid region resume type value \"" + InStr + "\" for attribute " + Attribute.Name); return RMS.RegionResumeType.Resume;
 				}
 			}
@@ -185,7 +185,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 			private RMS.CompositionBlock Composition;
 			private RMS.GroupBlock DefaultGroup;
 
-			private RMS.MusicScript MusicScript { get { return Composition.MusicScript; } }
+			private Radical.MusicScript MusicScript { get { return Composition.MusicScript; } }
 
 			/// <summary>
 			/// Name-to-block lookup for one kind of item. Lookups are exact and case-sensitive. A
@@ -385,7 +385,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 					else if (String.Equals(FileInfo.Extension, ".ogg", StringComparison.OrdinalIgnoreCase))
 					{
 						NVorbis.VorbisReader VorbisReader;
-						try { VorbisReader = new NVorbis.VorbisReader(new NVorbis.Ogg.ContainerReader(FileInfo.FullName)); }
+						try { VorbisReader = new NVorbis.VorbisReader(FileInfo.FullName); }
 						catch { XMLContext.ThrowXMLException(PathAttribute, "Unsupported Ogg file \"" + FileInfo.FullName + "\""); return null; }
 
 						// Ogg is treated as 16-bit PCM whatever its source. Example: 44100 samples
@@ -931,7 +931,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 					// The region is looked up only when the Region attribute is present.
 					case "PopRegionAction":
 						{
-							XAttribute RegionAttribute = XMLContext.GetAttribute(Element, "Region");
+							XAttribute RegionAttribute = Element.Attribute("Region");
 							RMS.RegionBlock Region = (RegionAttribute != null) ? Regions.Get(RegionAttribute, XMLContext) : null;
 							RMS.PopRegionActionBlock PopRegionAction = new RMS.PopRegionActionBlock(
 								new RMS.WeakReferenceInterface<RMS.RegionBlock>(MusicScript, Region)
@@ -1305,7 +1305,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 		/// SoundMemoryMax, CacheMemoryMax and StreamSizeMin are required on every composition root
 		/// that is read directly. On included roots they are only warned about.
 		/// </summary>
-		private static RMS.CompositionBlock ReadComposition(RMS.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
+		private static RMS.CompositionBlock ReadComposition(Radical.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
 		{
 			uint SoundMemoryMax = XMLContext.AttributeToUInt32(XMLContext.GetAttribute(Element, "SoundMemoryMax"));
 			uint CacheMemoryMax = XMLContext.AttributeToUInt32(XMLContext.GetAttribute(Element, "CacheMemoryMax"));
@@ -1323,7 +1323,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 			return Composition;
 		}
 
-		private static void ReadProject2(RMS.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
+		private static void ReadProject2(Radical.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
 		{
 			foreach (XNode Node in Element.Nodes())
 			{
@@ -1363,7 +1363,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 		/// A bare Composition root gets a project and an instance with fixed names. Any other root
 		/// must carry a Name, and its Composition and Include children are read.
 		/// </summary>
-		private static void ReadProject(RMS.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
+		private static void ReadProject(Radical.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
 		{
 			if (String.Equals(Element.Name.LocalName, "Composition", StringComparison.Ordinal))
 			{
@@ -1379,12 +1379,12 @@ namespace DalnoZo.RadMusicScriptBuilder
 			}
 		}
 
-		private static void ReadProject(RMS.MusicScript MusicScript, XDocument Document, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
+		private static void ReadProject(Radical.MusicScript MusicScript, XDocument Document, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
 		{
 			ReadProject(MusicScript, Document.Root, RSDPaths, NoForceRedundantLogicAndEvents, XMLContext);
 		}
 
-		public static void ReadProject(RMS.MusicScript MusicScript, string Path, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, Action<string> WarningCallback)
+		public static void ReadProject(Radical.MusicScript MusicScript, string Path, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, Action<string> WarningCallback)
 		{
 			XDocument Document;
 			// A missing file surfaces as this reader's Exception rather than the IO error. An XML

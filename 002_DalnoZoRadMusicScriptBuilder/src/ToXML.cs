@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 
-using DalnoZo.Radical.MusicScript;
+using static DalnoZo.Radical.MusicScript;
 
 namespace DalnoZo.RadMusicScriptBuilder {
 	public static class ToXML {
@@ -58,8 +58,8 @@ namespace DalnoZo.RadMusicScriptBuilder {
 				// A transition with no source or target region is written with the literal name
 				// "anything". A region named "anything" would therefore look the same as a missing
 				// one.
-				Writer.WriteAttributeString("SourceRegion", (string) (FadeTransition.SourceRegion.Target == null ? null : FadeTransition.SourceRegion.Target.Name.Target) ?? "anything");
-				Writer.WriteAttributeString("TargetRegion", (string) (FadeTransition.TargetRegion.Target == null ? null : FadeTransition.TargetRegion.Target.Name.Target) ?? "anything");
+				Writer.WriteAttributeString("SourceRegion", (FadeTransition.SourceRegion.Target == null ? null : (string) FadeTransition.SourceRegion.Target.Name.Target) ?? "anything");
+				Writer.WriteAttributeString("TargetRegion", (FadeTransition.TargetRegion.Target == null ? null : (string) FadeTransition.TargetRegion.Target.Name.Target) ?? "anything");
 				Writer.WriteAttributeString("SourceTime", XmlConvert.ToString((float) FadeTransition.SourceTime));
 				Writer.WriteAttributeString("SourceStart", XmlConvert.ToString((float) FadeTransition.SourceStart));
 				Writer.WriteAttributeString("TargetTime", XmlConvert.ToString((float) FadeTransition.TargetTime));
@@ -70,8 +70,8 @@ namespace DalnoZo.RadMusicScriptBuilder {
 
 			private void WriteStitchTransition (XmlWriter Writer, StitchTransitionBlock StitchTransition) {
 				Writer.WriteStartElement("StitchTransition");
-				Writer.WriteAttributeString("SourceRegion", (string) (StitchTransition.SourceRegion.Target == null ? null : StitchTransition.SourceRegion.Target.Name.Target) ?? "anything");
-				Writer.WriteAttributeString("TargetRegion", (string) (StitchTransition.TargetRegion.Target == null ? null : StitchTransition.TargetRegion.Target.Name.Target) ?? "anything");
+				Writer.WriteAttributeString("SourceRegion", (StitchTransition.SourceRegion.Target == null ? null : (string) StitchTransition.SourceRegion.Target.Name.Target) ?? "anything");
+				Writer.WriteAttributeString("TargetRegion", (StitchTransition.TargetRegion.Target == null ? null : (string) StitchTransition.TargetRegion.Target.Name.Target) ?? "anything");
 				// The transition region is optional. When it is null the attribute is left out
 				// entirely rather than written as "anything".
 				if (StitchTransition.TransitionRegion.Target != null) Writer.WriteAttributeString("TransitionRegion", (string) StitchTransition.TransitionRegion.Target.Name.Target);

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using DalnoZo.Radical;
-using DalnoZo.Radical.MusicScript;
+using static DalnoZo.Radical.MusicScript;
 
 namespace DalnoZo.RadMusicScriptBuilder {
 	public static class Utility {

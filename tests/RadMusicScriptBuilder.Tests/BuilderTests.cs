@@ -4,14 +4,17 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DalnoZo.Radical;
-using DalnoZo.RadMusicScriptBuilder;
 using Xunit;
 using static DalnoZo.Radical.MusicScript;
 
 namespace DalnoZo.RadMusicScriptBuilder.Tests {
-	public class BuilderTests {
+	public class BuilderTests : IDisposable {
 		static readonly string DataPath = Path.Combine(AppContext.BaseDirectory, "Data");
 		readonly string TempPath = Directory.CreateTempSubdirectory().FullName;
+
+		public void Dispose() {
+			Directory.Delete(TempPath, true);
+		}
 
 		string Write(string Name, string Text) {
 			string Path = System.IO.Path.Combine(TempPath, Name);

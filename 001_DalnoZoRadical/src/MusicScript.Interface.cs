@@ -142,9 +142,11 @@ namespace DalnoZo.Radical {
 
             /// <summary>
             /// Called once this interface has an address, so that nested blocks and references can
-            /// take theirs.
+            /// take theirs. The Value is recorded so that the next UpdateData resets it.
             /// </summary>
-            public virtual void SetAddresses() {}
+            public virtual void SetAddresses() {
+                MusicScript.Values.Add(Value2);
+            }
 
             public T GetOtherInterface<T>() where T : Interface {
                 return Value2.GetInterface<T>(DeclaringInterface);

@@ -102,10 +102,13 @@ namespace DalnoZo.Radical {
 
             public override void Load() {
                 base.Load();
+                AddTypeBlocks();
 
                 // Instances
                 foreach (InstanceBlock Instance in Instances.Target) {
                     InstancesByName.Add(Instance.Name.Target.String, Instance);
+                    // An instance added later with the same interface type reuses the loaded type.
+                    TypeBlocksByType[Instance.Instance.Target.GetType()] = Instance.Type.Target;
                 }
             }
 

@@ -92,6 +92,11 @@ namespace DalnoZo.Radical {
         /// the same Value and its interfaces.
         /// </summary>
         Dictionary<uint, Value> ValuesByAddress = new Dictionary<uint, Value>();
+        /// <summary>
+        /// Every Value that Load read or UpdateData laid out, so that the next UpdateData can
+        /// reset its address.
+        /// </summary>
+        List<Value> Values = new List<Value>();
 
         public ProjectBlock Project;
 
@@ -111,6 +116,7 @@ namespace DalnoZo.Radical {
             if (!ValuesByAddress.TryGetValue(Address, out Value)) {
                 Value = new Value(this, Address);
                 ValuesByAddress.Add(Value.Address, Value);
+                Values.Add(Value);
             }
 
             return Value;
@@ -248,12 +254,12 @@ namespace DalnoZo.Radical {
         }
 
         /// <summary>
-        /// Every cached Value's address and every reference's resolved target is reset to null.
-        /// Without this, SetAddress and SetFieldAddress would throw when they meet an address left
-        /// over from the previous layout.
+        /// Every loaded or laid-out Value's address and every reference's resolved target is reset
+        /// to null. Without this, SetAddress and SetFieldAddress would throw when they meet an
+        /// address left over from the previous layout.
         /// </summary>
         void ClearData() {
-            foreach (Value Value in ValuesByAddress.Values) {
+            foreach (Value Value in Values) {
                 Value.Address = NullAddress;
 
                 foreach (Interface Interface in Value.Interfaces.Values) {
@@ -270,6 +276,7 @@ namespace DalnoZo.Radical {
             References.Clear();
             ReferencesByAddress.Clear();
             ValuesByAddress.Clear();
+            Values.Clear();
 
             // The old data is discarded, and Write refills the new stream from scratch.
             SetDataStream(new MemoryStream());

@@ -143,5 +143,38 @@ namespace DalnoZo.RadMusicScriptBuilder.Tests {
 			Assert.Contains("<FadeTransition SourceRegion=\"anything\" TargetRegion=\"calm\"", File.ReadAllText(Output));
 			Assert.Equal(File.ReadAllBytes(First), File.ReadAllBytes(Second));
 		}
+
+		static byte[] Save(Radical.MusicScript MusicScript) {
+			MusicScript.UpdateData();
+			MemoryStream Stream = new MemoryStream();
+			MusicScript.Save(Stream);
+			return Stream.ToArray();
+		}
+
+		[Fact]
+		public void UpdatingTheDataOfABuiltOrLoadedScriptAgainGivesTheSameBytes() {
+			Radical.MusicScript Built = ReadComposition("<Composition SoundMemoryMax='1' CacheMemoryMax='1' StreamSizeMin='1'><Region Name='calm' /></Composition>", new List<string>()).MusicScript;
+			byte[] Bytes = Save(Built);
+			Assert.Equal(Bytes, Save(Built));
+
+			Radical.MusicScript Loaded = new Radical.MusicScript();
+			Loaded.Load(new MemoryStream(Bytes));
+			Assert.Equal(Bytes, Save(Loaded));
+			Assert.Equal(Bytes, Save(Loaded));
+		}
+
+		[Fact]
+		public void AnInstanceAddedAfterALoadReusesTheLoadedTypes() {
+			byte[] Bytes = Save(ReadComposition("<Composition SoundMemoryMax='1' CacheMemoryMax='1' StreamSizeMin='1' />", new List<string>()).MusicScript);
+			Radical.MusicScript MusicScript = new Radical.MusicScript();
+			MusicScript.Load(new MemoryStream(Bytes));
+			MusicScript.Project.AddInstance("second", new CompositionBlock(new UInt32Interface(MusicScript, 2), new UInt32Interface(MusicScript, 2), new UInt32Interface(MusicScript, 2)));
+			MusicScript.Project.AddInstance("count", new UInt32Interface(MusicScript, 3));
+
+			Radical.MusicScript Reloaded = new Radical.MusicScript();
+			Reloaded.Load(new MemoryStream(Save(MusicScript)));
+			Assert.Equal(MusicScript.Project.ClassTypes.Target.Count, Reloaded.Project.ClassTypes.Target.Count);
+			Assert.Equal(new[] { "comp", "comp", "uint32" }, Reloaded.Project.Instances.Target.Select(Instance => Instance.Type.Target.IsClass("comp") ? "comp" : Instance.Type.Target.ToString()));
+		}
 	}
 }

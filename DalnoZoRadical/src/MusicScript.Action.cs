@@ -9,7 +9,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(1 * 32)]
         [Name("action")]
         public class ActionBlock : Block {
-            [BlockOffset(0 * 2 * 2 * 2 * 2 * 8)]
+            [BlockOffset(0 * 32)]
             [Name("type")]
             public TypeInterface Type;
 
@@ -51,7 +51,7 @@ namespace DalnoZo.Radical {
                 StopLayer,
             }
 
-            [InterfaceSize(4 * 2 * 2 * 2)]
+            [InterfaceSize(32)]
             public class TypeInterface : Interface {
                 public Types Value;
 
@@ -80,7 +80,7 @@ namespace DalnoZo.Radical {
             }
         }
 
-        [InterfaceSize(4 * 2 * 2 * 2)]
+        [InterfaceSize(32)]
         public class RegionResumeTypeInterface : Interface {
             public RegionResumeType Value;
 
@@ -119,15 +119,15 @@ namespace DalnoZo.Radical {
         [InterfaceSize(4 * 32)]
         [Name("push_region_action")]
         public class PushRegionActionBlock : ActionBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("region_ref")]
             public WeakReferenceInterface<RegionBlock> Region;
 
-            [BlockOffset(4 * 2 * 2 * 2 * 2)]
+            [BlockOffset(2 * 32)]
             [Name("target_region_resume_type")]
             public RegionResumeTypeInterface TargetRegionResumeType;
 
-            [BlockOffset(4 * 2 * 2 * 2 * 3)]
+            [BlockOffset(3 * 32)]
             [Name("current_region_resume_type")]
             public RegionResumeTypeInterface CurrentRegionResumeType;
 
@@ -146,7 +146,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("pop_region_action")]
         public class PopRegionActionBlock : ActionBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("region_ref")]
             public WeakReferenceInterface<RegionBlock> Region;
 
@@ -163,11 +163,11 @@ namespace DalnoZo.Radical {
         [InterfaceSize(3 * 32)]
         [Name("play_region_action")]
         public class PlayRegionActionBlock : ActionBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("region_ref")]
             public WeakReferenceInterface<RegionBlock> Region;
 
-            [BlockOffset(4 * 2 * 2 * 2 * 2)]
+            [BlockOffset(2 * 32)]
             [Name("region_resume_type")]
             public RegionResumeTypeInterface RegionResumeType;
 
@@ -185,7 +185,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("start_layer_action")]
         public class StartLayerActionBlock : ActionBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("layer_name")]
             public StrongReferenceInterface<StringInterface> LayerName;
 
@@ -202,7 +202,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("stop_layer_action")]
         public class StopLayerActionBlock : ActionBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("layer_name")]
             public StrongReferenceInterface<StringInterface> LayerName;
 
@@ -222,7 +222,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("rand_state_action")]
         public class RandStateActionBlock : ActionBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("state_ref")]
             public WeakReferenceInterface<StateBlock> State;
 

@@ -94,7 +94,7 @@ namespace DalnoZo.Radical {
                 LogicRepeat,
             }
 
-            [InterfaceSize(4 * 2 * 2 * 2)]
+            [InterfaceSize(32)]
             public class TypeInterface : Interface {
                 public Types Value;
 
@@ -126,7 +126,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_clip")]
         public class EventClipBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("clip_ref")]
             public WeakReferenceInterface<ClipBlock> Clip;
 
@@ -143,7 +143,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_stream")]
         public class EventStreamBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("stream_ref")]
             public WeakReferenceInterface<StreamBlock> Stream;
 
@@ -160,14 +160,14 @@ namespace DalnoZo.Radical {
         [InterfaceSize(3 * 32)]
         [Name("event_silence")]
         public class EventSilenceBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("min_time")]
             public FloatInterface MinTime;
 
             /// <summary>
             /// Offset 64 is the second field after the 32-bit tag.
             /// </summary>
-            [BlockOffset(4 * 2 * 2 * 2 * 2)]
+            [BlockOffset(2 * 32)]
             [Name("max_time")]
             public FloatInterface MaxTime;
 
@@ -185,7 +185,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_volume")]
         public class EventVarVolumeBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("volume")]
             public FloatInterface Volume;
 
@@ -202,7 +202,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_pitch")]
         public class EventVarPitchBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("pitch")]
             public FloatInterface Pitch;
 
@@ -219,7 +219,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_volume_rand_min")]
         public class EventVarVolumeRandMinBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("volume_rand_min")]
             public FloatInterface VolumeRandMin;
 
@@ -236,7 +236,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_volume_rand_max")]
         public class EventVarVolumeRandMaxBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("volume_rand_max")]
             public FloatInterface VolumeRandMax;
 
@@ -253,7 +253,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_pitch_rand_min")]
         public class EventVarPitchRandMinBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("pitch_rand_min")]
             public FloatInterface PitchRandMin;
 
@@ -270,7 +270,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_pitch_rand_max")]
         public class EventVarPitchRandMaxBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("pitch_rand_max")]
             public FloatInterface PitchRandMax;
 
@@ -287,11 +287,11 @@ namespace DalnoZo.Radical {
         [InterfaceSize(3 * 32)]
         [Name("event_var_aux_gain")]
         public class EventVarAuxGainBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("aux_number")]
             public UInt32Interface AuxNumber;
 
-            [BlockOffset(4 * 2 * 2 * 2 * 2)]
+            [BlockOffset(2 * 32)]
             [Name("aux_gain")]
             public FloatInterface AuxGain;
 
@@ -312,7 +312,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(32 + 8)]
         [Name("event_var_positional")]
         public class EventVarPositionalBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("positional")]
             public BoolInterface Positional;
 
@@ -329,7 +329,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_pos_fall_off")]
         public class EventVarPosFallOffBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("pos_fall_off")]
             public FloatInterface PosFallOff;
 
@@ -346,7 +346,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_pos_dist_min")]
         public class EventVarPosDistMinBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("pos_dist_min")]
             public FloatInterface PosDistMin;
 
@@ -363,7 +363,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_var_pos_dist_max")]
         public class EventVarPosDistMaxBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("pos_dist_max")]
             public FloatInterface PosDistMax;
 
@@ -380,7 +380,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_callback")]
         public class EventCallbackBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("callback_name")]
             public StrongReferenceInterface<StringInterface> CallbackName;
 
@@ -397,7 +397,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_logic_and")]
         public class EventLogicAndBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("events")]
             public StrongReferenceInterface<ArrayInterface<WeakReferenceInterface<SequenceEventBlock>>> Events;
 
@@ -414,7 +414,7 @@ namespace DalnoZo.Radical {
         [InterfaceSize(2 * 32)]
         [Name("event_logic_or")]
         public class EventLogicOrBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("events")]
             public StrongReferenceInterface<ArrayInterface<WeakReferenceInterface<SequenceEventBlock>>> Events;
 
@@ -435,15 +435,15 @@ namespace DalnoZo.Radical {
         [InterfaceSize(4 * 32)]
         [Name("event_logic_repeat")]
         public class EventLogicRepeatBlock : SequenceEventBlock {
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("min_times")]
             public UInt32Interface MinTimes;
 
-            [BlockOffset(4 * 2 * 2 * 2 * 2)]
+            [BlockOffset(2 * 32)]
             [Name("max_times")]
             public UInt32Interface MaxTimes;
 
-            [BlockOffset(4 * 2 * 2 * 2 * 3)]
+            [BlockOffset(3 * 32)]
             [Name("event_ref")]
             public WeakReferenceInterface<SequenceEventBlock> Event;
 

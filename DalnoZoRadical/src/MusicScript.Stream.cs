@@ -92,24 +92,24 @@ namespace DalnoZo.Radical {
 
         /// <summary>
         /// The layout is 224 bits: three pointers followed by an embedded 128-bit tempo track at
-        /// bit 96. The offsets 0, 32, 64 and 96 are written as products.
+        /// bit 96.
         /// </summary>
         [InterfaceSize(3 * 32 + 4 * 32)]
         [Name("clip")]
         public class ClipBlock : Block, IHasName {
-            [BlockOffset(0 * 2 * 2 * 2 * 8)]
+            [BlockOffset(0 * 32)]
             [Name("name")]
             public StrongReferenceInterface<StringInterface> Name;
 
-            [BlockOffset(4 * 2 * 2 * 2)]
+            [BlockOffset(1 * 32)]
             [Name("parent_group_ref")]
             public WeakReferenceInterface<GroupBlock> ParentGroup;
 
-            [BlockOffset(8 * 2 * 2 * 2)]
+            [BlockOffset(2 * 32)]
             [Name("rsd_file_ref")]
             public WeakReferenceInterface<RSDFileBlock> RSDFile;
 
-            [BlockOffset(12 * 2 * 2 * 2)]
+            [BlockOffset(3 * 32)]
             [Name("tempo_track")]
             public TempoTrackBlock TempoTrack;
 

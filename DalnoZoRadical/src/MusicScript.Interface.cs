@@ -69,17 +69,17 @@ namespace DalnoZo.Radical {
         /// </summary>
         public class Interface {
             /// <summary>
-            /// Value2 holds the address and the shared interfaces. Interfaces built for writing
-            /// start at NullAddress until UpdateData lays them out.
+            /// SharedValue holds the address and the shared interfaces. Interfaces built for
+            /// writing start at NullAddress until UpdateData lays them out.
             /// </summary>
             public MusicScript MusicScript;
-            public Value Value2;
+            public Value SharedValue;
 
             public Interface DeclaringInterface;
 
             public uint Address {
                 get {
-                    return Value2.Address;
+                    return SharedValue.Address;
                 }
             }
 
@@ -88,12 +88,12 @@ namespace DalnoZo.Radical {
                     return "void";
                 }
 
-                return Value2.ToString();
+                return SharedValue.ToString();
             }
 
             public Interface(MusicScript MusicScript, Value Value, Interface DeclaringInterface) {
                 this.MusicScript = MusicScript;
-                Value2 = Value;
+                SharedValue = Value;
 
                 this.DeclaringInterface = DeclaringInterface;
             }
@@ -104,10 +104,10 @@ namespace DalnoZo.Radical {
             /// </summary>
             public Interface(MusicScript MusicScript) {
                 this.MusicScript = MusicScript;
-                Value2 = new Value(this.MusicScript, NullAddress);
+                SharedValue = new Value(this.MusicScript, NullAddress);
                 DeclaringInterface = null;
 
-                Value2.Interfaces.Add(GetType(), this);
+                SharedValue.Interfaces.Add(GetType(), this);
             }
 
             /// <summary>
@@ -145,11 +145,11 @@ namespace DalnoZo.Radical {
             /// take theirs. The Value is recorded so that the next UpdateData resets it.
             /// </summary>
             public virtual void SetAddresses() {
-                MusicScript.Values.Add(Value2);
+                MusicScript.Values.Add(SharedValue);
             }
 
             public T GetOtherInterface<T>() where T : Interface {
-                return Value2.GetInterface<T>(DeclaringInterface);
+                return SharedValue.GetInterface<T>(DeclaringInterface);
             }
         }
 
@@ -234,7 +234,7 @@ namespace DalnoZo.Radical {
                     throw new InvalidOperationException();
                 }
 
-                Interface.Value2.Address = Address + Offset;
+                Interface.SharedValue.Address = Address + Offset;
                 Interface.SetAddresses();
             }
 
@@ -491,9 +491,9 @@ namespace DalnoZo.Radical {
                     }
 
                     if (IsStrong()) {
-                        Target.Value2.StrongReferences.Add(this);
+                        Target.SharedValue.StrongReferences.Add(this);
                     } else {
-                        Target.Value2.WeakReferences.Add(this);
+                        Target.SharedValue.WeakReferences.Add(this);
                     }
                 } else {
                     Target = default(T);
@@ -675,7 +675,7 @@ namespace DalnoZo.Radical {
                         throw new InvalidOperationException();
                     }
 
-                    Item.Value2.Address = Address + 64 + Size * i;
+                    Item.SharedValue.Address = Address + 64 + Size * i;
                     Item.SetAddresses();
                 }
             }
@@ -800,7 +800,7 @@ namespace DalnoZo.Radical {
                         throw new InvalidOperationException();
                     }
 
-                    Item.Value2.Address = Address + 32 + 32 * i;
+                    Item.SharedValue.Address = Address + 32 + 32 * i;
                     Item.SetAddresses();
                 }
             }

@@ -292,7 +292,7 @@ namespace DalnoZo.Radical {
                 throw new InvalidOperationException();
             }
 
-            Interface.Value2.Address = NextAddress;
+            Interface.SharedValue.Address = NextAddress;
 
             uint Size = Interface.GetSize();
             if (Size == 0) {

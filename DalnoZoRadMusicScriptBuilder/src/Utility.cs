@@ -44,7 +44,7 @@ namespace DalnoZo.RadMusicScriptBuilder {
 					DumpField(Writer, ClassTypeField.Target, Offset);
 					// Offsets are a running sum of field sizes with no padding; fields sized 4, 1
 					// and 4 print offsets 0, 4 and 5.
-					Offset += ClassTypeField.Target.GetSize2();
+					Offset += ClassTypeField.Target.GetFieldSize();
 				}
 				// After the loop Offset holds the class's total size, written after the closing
 				// brace.

@@ -131,11 +131,11 @@ namespace DalnoZo.Radical {
             /// offset. Two fields with the same offset make SortedList.Add throw. NameAttribute.Get
             /// throws if the class or a field has no name.
             /// </summary>
-            ClassTypeBlock AddClassTypeBlock(Type Type, Type Type2) {
-                ClassTypeBlock ClassType = new ClassTypeBlock(new StrongReferenceInterface<StringInterface>(new StringInterface(MusicScript, NameAttribute.Get(Type2))));
+            ClassTypeBlock AddClassTypeBlock(Type Type, Type DescribedType) {
+                ClassTypeBlock ClassType = new ClassTypeBlock(new StrongReferenceInterface<StringInterface>(new StringInterface(MusicScript, NameAttribute.Get(DescribedType))));
 
                 SortedList<uint, FieldInfo> Fields = new SortedList<uint, FieldInfo>();
-                foreach (FieldInfo Field in Type2.GetFields()) {
+                foreach (FieldInfo Field in DescribedType.GetFields()) {
                     uint? Offset = BlockOffsetAttribute.Get(Field);
                     if (!Offset.HasValue) {
                         continue;
@@ -150,8 +150,8 @@ namespace DalnoZo.Radical {
                 AddTypeBlock(Type, ClassType);
 
                 foreach (FieldInfo Field in Fields.Values) {
-                    ClassTypeFieldBlock Field2 = new ClassTypeFieldBlock(MusicScript, new StrongReferenceInterface<StringInterface>(new StringInterface(MusicScript, NameAttribute.Get(Field))), new WeakReferenceInterface<TypeBlock>(MusicScript, GetTypeBlock(Field.FieldType)));
-                    ClassType.Fields.Target.Add(new StrongReferenceInterface<ClassTypeFieldBlock>(Field2));
+                    ClassTypeFieldBlock ClassTypeField = new ClassTypeFieldBlock(MusicScript, new StrongReferenceInterface<StringInterface>(new StringInterface(MusicScript, NameAttribute.Get(Field))), new WeakReferenceInterface<TypeBlock>(MusicScript, GetTypeBlock(Field.FieldType)));
+                    ClassType.Fields.Target.Add(new StrongReferenceInterface<ClassTypeFieldBlock>(ClassTypeField));
                 }
 
                 return ClassType;
@@ -182,7 +182,7 @@ namespace DalnoZo.Radical {
 
                                 TypeBlock ArrayGenericArgumentBlock = GetTypeBlock(ArrayGenericArgument);
 
-                                ArrayType.Type2 = new WeakReferenceInterface<TypeBlock>(MusicScript, ArrayGenericArgumentBlock);
+                                ArrayType.ElementType = new WeakReferenceInterface<TypeBlock>(MusicScript, ArrayGenericArgumentBlock);
 
                                 return ArrayType;
                             }
@@ -196,7 +196,7 @@ namespace DalnoZo.Radical {
 
                         TypeBlock ReferenceGenericArgumentBlock = GetTypeBlock(GenericArgument);
 
-                        ReferenceType.Type2 = new WeakReferenceInterface<TypeBlock>(MusicScript, ReferenceGenericArgumentBlock);
+                        ReferenceType.TargetType = new WeakReferenceInterface<TypeBlock>(MusicScript, ReferenceGenericArgumentBlock);
 
                         return ReferenceType;
                     }

@@ -80,7 +80,7 @@ namespace DalnoZo.Radical {
             /// The size in bits that a value of this type takes inside a block. A class type sums
             /// its fields, and a bare class tag without a field list cannot be sized, so it throws.
             /// </summary>
-            public virtual uint GetSize2() {
+            public virtual uint GetFieldSize() {
                 switch (Type.Value) {
                     case Types.UInt32: {
                         return 32;
@@ -169,15 +169,15 @@ namespace DalnoZo.Radical {
         [InterfaceSize(5 * 8)]
         public class ArrayTypeBlock : TypeBlock {
             [BlockOffset(1 * 8)]
-            public WeakReferenceInterface<TypeBlock> Type2;
+            public WeakReferenceInterface<TypeBlock> ElementType;
 
             public override string ToString() {
-                return "array<" + Type2.ToString() + ">";
+                return "array<" + ElementType.ToString() + ">";
             }
 
             public ArrayTypeBlock(MusicScript MusicScript, Value Value, Interface DeclaringInterface) : base(MusicScript, Value, DeclaringInterface) {}
             public ArrayTypeBlock(MusicScript MusicScript, WeakReferenceInterface<TypeBlock> Type) : base(new TypeInterface(MusicScript, Types.Array)) {
-                Type2 = Type;
+                ElementType = Type;
             }
 
             public override Interface GetThis() {
@@ -188,15 +188,15 @@ namespace DalnoZo.Radical {
         [InterfaceSize(5 * 8)]
         public class ReferenceTypeBlock : TypeBlock {
             [BlockOffset(1 * 8)]
-            public WeakReferenceInterface<TypeBlock> Type2;
+            public WeakReferenceInterface<TypeBlock> TargetType;
             
             public override string ToString() {
-                return "ref<" + Type2.ToString() + ">";
+                return "ref<" + TargetType.ToString() + ">";
             }
 
             public ReferenceTypeBlock(MusicScript MusicScript, Value Value, Interface DeclaringInterface) : base(MusicScript, Value, DeclaringInterface) {}
             public ReferenceTypeBlock(MusicScript MusicScript, WeakReferenceInterface<TypeBlock> Type) : base(new TypeInterface(MusicScript, Types.Reference)) {
-                Type2 = Type;
+                TargetType = Type;
             }
 
             public override Interface GetThis() {
@@ -229,8 +229,8 @@ namespace DalnoZo.Radical {
                 this.Type = Type;
             }
 
-            public uint GetSize2() {
-                return Type.Target.GetSize2();
+            public uint GetFieldSize() {
+                return Type.Target.GetFieldSize();
             }
         }
 
@@ -272,10 +272,10 @@ namespace DalnoZo.Radical {
                 return string.Equals(this.Name.Target.String, Name, StringComparison.Ordinal);
             }
 
-            public override uint GetSize2() {
+            public override uint GetFieldSize() {
                 uint Size = 0;
                 foreach (StrongReferenceInterface<ClassTypeFieldBlock> Field in Fields.Target) {
-                    Size += Field.Target.GetSize2();
+                    Size += Field.Target.GetFieldSize();
                 }
 
                 return Size;

@@ -178,12 +178,12 @@ namespace DalnoZo.Radical {
                     }
                 }
 
-                EventMatrixBlock EventMatrix2 = new EventMatrixBlock(MusicScript);
-                EventMatrices.Target.Add(EventMatrix2);
+                EventMatrixBlock NewEventMatrix = new EventMatrixBlock(MusicScript);
+                EventMatrices.Target.Add(NewEventMatrix);
                 foreach (StateBlock State in States) {
-                    EventMatrix2.States.Target.Add(new WeakReferenceInterface<StateBlock>(MusicScript, State));
+                    NewEventMatrix.States.Target.Add(new WeakReferenceInterface<StateBlock>(MusicScript, State));
                 }
-                return EventMatrix2;
+                return NewEventMatrix;
             }
 
             public CompositionBlock(MusicScript MusicScript, Value Value, Interface DeclaringInterface) : base(MusicScript, Value, DeclaringInterface) {}

@@ -165,9 +165,9 @@ namespace DalnoZo.RadMusicScriptBuilder
 				}
 			}
 
-			public string GetElementValue(XElement Attribute)
+			public string GetElementValue(XElement Element)
 			{
-				return Attribute.Value;
+				return Element.Value;
 			}
 			public Single ElementToSingle(XElement Element)
 			{
@@ -206,17 +206,17 @@ namespace DalnoZo.RadMusicScriptBuilder
 				public T Get(XAttribute Attribute, XMLContext XMLContext)
 				{
 					string Name = XMLContext.GetAttributeValue(Attribute);
-					T ReturnCode;
-					if (!Items.TryGetValue(Name, out ReturnCode)) XMLContext.ThrowNotFoundException(Attribute, Name, Type);
-					return ReturnCode;
+					T Item;
+					if (!Items.TryGetValue(Name, out Item)) XMLContext.ThrowNotFoundException(Attribute, Name, Type);
+					return Item;
 				}
 
 				public T Get(XElement Element, XMLContext XMLContext)
 				{
 					string Name = XMLContext.GetElementValue(Element);
-					T ReturnCode;
-					if (!Items.TryGetValue(Name, out ReturnCode)) XMLContext.ThrowNotFoundException(Element, Name, Type);
-					return ReturnCode;
+					T Item;
+					if (!Items.TryGetValue(Name, out Item)) XMLContext.ThrowNotFoundException(Element, Name, Type);
+					return Item;
 				}
 
 				public void Add(T Item, XElement Element, XMLContext XMLContext)
@@ -302,9 +302,9 @@ namespace DalnoZo.RadMusicScriptBuilder
 			{
 				string Name = XMLContext.GetAttributeValue(Attribute);
 				if (Name == "anything") return null;
-				RMS.RegionBlock ReturnCode;
-				if (!Regions.Items.TryGetValue(Name, out ReturnCode)) XMLContext.ThrowNotFoundException(Attribute, Name, "Region");
-				return ReturnCode;
+				RMS.RegionBlock Region;
+				if (!Regions.Items.TryGetValue(Name, out Region)) XMLContext.ThrowNotFoundException(Attribute, Name, "Region");
+				return Region;
 			}
 
 			public CompositionContext(IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, RMS.CompositionBlock Composition)
@@ -770,8 +770,8 @@ namespace DalnoZo.RadMusicScriptBuilder
 				List<RMS.SequenceEventBlock> Events = ReadSequenceEventBlocks(Element, ref StackSize, XMLContext, IgnoreBeats);
 				if (!ShouldForceLogicAndEvent(Events, ShouldForceLogicAndParentType)) return Events[0];
 				RMS.EventLogicAndBlock LogicAnd = new RMS.EventLogicAndBlock(MusicScript);
-				foreach (RMS.SequenceEventBlock ForEvent in Events)
-					LogicAnd.Events.Target.Add(new RMS.WeakReferenceInterface<RMS.SequenceEventBlock>(MusicScript, ForEvent));
+				foreach (RMS.SequenceEventBlock ChildEvent in Events)
+					LogicAnd.Events.Target.Add(new RMS.WeakReferenceInterface<RMS.SequenceEventBlock>(MusicScript, ChildEvent));
 				Composition.EventLogicAnds.Target.Add(LogicAnd);
 				// The added wrapper is one more level. Example: two StreamEvents give 1 each, and
 				// wrapping them gives 2.
@@ -781,11 +781,11 @@ namespace DalnoZo.RadMusicScriptBuilder
 
 			private RMS.SequenceBlock ReadSequenceBlock(XElement Element, XMLContext XMLContext)
 			{
-				RMS.SequenceEventBlock Events; uint StackSize;
+				RMS.SequenceEventBlock RootEvent; uint StackSize;
 				// IgnoreBeats is true because the layer element that holds the events also holds
 				// its Beat children.
-				Events = ReadSequenceRootEventBlock(Element, out StackSize, XMLContext, ShouldForceLogicAndEventParentType.Sequence, true);
-				RMS.SequenceBlock Sequence = new RMS.SequenceBlock(new RMS.WeakReferenceInterface<RMS.SequenceEventBlock>(MusicScript, Events), new RMS.UInt32Interface(MusicScript, StackSize));
+				RootEvent = ReadSequenceRootEventBlock(Element, out StackSize, XMLContext, ShouldForceLogicAndEventParentType.Sequence, true);
+				RMS.SequenceBlock Sequence = new RMS.SequenceBlock(new RMS.WeakReferenceInterface<RMS.SequenceEventBlock>(MusicScript, RootEvent), new RMS.UInt32Interface(MusicScript, StackSize));
 				Composition.Sequences.Target.Add(Sequence);
 				return Sequence;
 			}
@@ -1196,7 +1196,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 				string Name = XMLContext.GetAttributeValue(XMLContext.GetAttribute(Element, "Name"));
 				// Tree depth is 0 for a root group and one more than the parent's otherwise.
 				// Example: a group inside a root group has depth 1.
-				RMS.GroupBlock NewGroup = new RMS.GroupBlock(new RMS.StrongReferenceInterface<RMS.StringInterface>(new RMS.StringInterface(MusicScript, Name)), new RMS.WeakReferenceInterface<RMS.GroupBlock>(MusicScript, Group), new RMS.UInt32Interface(MusicScript, (uint)((Group != null) ? Group.TreeDepth.Value + 1 : 0)));
+				RMS.GroupBlock NewGroup = new RMS.GroupBlock(new RMS.StrongReferenceInterface<RMS.StringInterface>(new RMS.StringInterface(MusicScript, Name)), new RMS.WeakReferenceInterface<RMS.GroupBlock>(MusicScript, Group), new RMS.UInt32Interface(MusicScript, (Group != null) ? Group.TreeDepth.Value + 1 : 0));
 				AddGroupElements(Element, NewGroup, XMLContext);
 				return NewGroup;
 			}
@@ -1323,7 +1323,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 			return Composition;
 		}
 
-		private static void ReadProject2(Radical.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
+		private static void ReadProjectElements(Radical.MusicScript MusicScript, XElement Element, IList<string> RSDPaths, bool NoForceRedundantLogicAndEvents, XMLContext XMLContext)
 		{
 			foreach (XNode Node in Element.Nodes())
 			{
@@ -1351,7 +1351,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 							if (NameAttribute != null) ShowIgnoredRootAttributeWarning(NameAttribute, IncludeXMLContext);
 							// Included project files can add further compositions or includes to
 							// the same project.
-							ReadProject2(MusicScript, Document.Root, RSDPaths, NoForceRedundantLogicAndEvents, IncludeXMLContext);
+							ReadProjectElements(MusicScript, Document.Root, RSDPaths, NoForceRedundantLogicAndEvents, IncludeXMLContext);
 							break;
 						}
 					default: XMLContext.ThrowUnexpectedElement(ChildElement); break;
@@ -1375,7 +1375,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 			{
 				string ProjectName = XMLContext.GetAttributeValue(XMLContext.GetAttribute(Element, "Name"));
 				MusicScript.Project = new RMS.ProjectBlock(new RMS.StrongReferenceInterface<RMS.StringInterface>(new RMS.StringInterface(MusicScript, ProjectName)));
-				ReadProject2(MusicScript, Element, RSDPaths, NoForceRedundantLogicAndEvents, XMLContext);
+				ReadProjectElements(MusicScript, Element, RSDPaths, NoForceRedundantLogicAndEvents, XMLContext);
 			}
 		}
 

@@ -10,8 +10,8 @@ namespace DalnoZo.RadMusicScriptBuilder {
 	public static class Utility {
 		public static void RenameDuplicates<T>(StrongReferenceInterface<ArrayInterface<T>> Interfaces) where T : Interface, IHasName {
 			HashSet<string> ExistingNames = new HashSet<string>();
-			foreach(T Int in Interfaces.Target) {
-				StrongReferenceInterface<StringInterface> Name = Int.GetName();
+			foreach(T Item in Interfaces.Target) {
+				StrongReferenceInterface<StringInterface> Name = Item.GetName();
 				string BaseName = Name.Target.String;
 				int DupeCount = 1;
 				// Keep appending a higher suffix until the candidate is unseen, so a generated

@@ -167,7 +167,7 @@ namespace DalnoZo.Radical {
         /// interface have their target read straight from the data.
         /// </summary>
         void Load() {
-            Project = (ProjectBlock)GetValue(0).GetInterface<ProjectBlock>(null);
+            Project = GetValue(0).GetInterface<ProjectBlock>(null);
 
             foreach (Reference Reference in References) {
                 if (Reference.TargetAddress != NullAddress) {
